@@ -1,0 +1,12 @@
+using System.ComponentModel.DataAnnotations;
+
+namespace HollywoodQuizServer.Dto.API
+{
+    public class DailyReport
+    {
+        public DailyReport()
+        {
+
+        }
+    }
+}

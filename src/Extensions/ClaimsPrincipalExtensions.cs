@@ -1,0 +1,20 @@
+using System;
+using System.Security.Claims;
+using System.Security.Principal;
+
+namespace HollywoodQuizServer.Extensions
+{
+    public static class ClaimsPrincipalExtensions
+    {
+        public static int GetPlayerId(this ClaimsPrincipal principal) {
+            if (principal == null) throw new ArgumentNullException(nameof(principal));
+            return Convert.ToInt32(principal.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier")?.Value);
+        }
+
+        public static int GetUserId(this ClaimsPrincipal principal)
+        {
+            if (principal == null) throw new ArgumentNullException(nameof(principal));
+            return Convert.ToInt32(principal.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/name")?.Value);
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace HollywoodQuizServer.Services{
+     public static class TimeSpanService
+    {        
+        public static int OneSecond { get {return 1000;} }
+    }
+}
