@@ -119,7 +119,7 @@ namespace HollywoodQuizServer
                 .AllowCredentials()
                 ));
 
-            services.AddDbContext<HollywoodQuizContext>(options => options.UseMySql(config.ConnectionString), ServiceLifetime.Transient, ServiceLifetime.Scoped);
+            services.AddDbContext<HollywoodQuizContext>(options => options.UseMySql(config.ConnectionString, ServerVersion.AutoDetect(config.ConnectionString)), ServiceLifetime.Transient, ServiceLifetime.Singleton);
 
             services.AddSignalR(options =>
             {
@@ -127,7 +127,7 @@ namespace HollywoodQuizServer
 
             });
 
-            services.AddMvc();
+            services.AddMvc(options => options.EnableEndpointRouting = false);
 
         }
 
@@ -150,7 +150,9 @@ namespace HollywoodQuizServer
             //ACTIVATE START-TO-END WEBSITEWIDE APICONFIG.CORSPOLICY
             app.UseCors("CorsPolicy");
 
-            app.UseSignalR(routes =>
+            app.UseRouting();
+            app.UseAuthorization();
+            app.UseEndpoints(routes =>
             {
                 routes.MapHub<HollywoodQuizServer.Sockets.EntrySocket.EntrySocket>("/hub/entry");
                 routes.MapHub<HollywoodQuizServer.Sockets.QuestionSocket.QuestionSocket>("/hub/question");

@@ -76,6 +76,7 @@ namespace HollywoodQuizServer.Controllers
                     TotalGamePlayers = totalGamePlayers,
                     TotalJackpot = totalJackpot,
                     UniquePlayerInGameDay = playersUniqueIds.Count(),
+                    DisconnectedGameDay = visitorRecordsDate.Where(t => t.VisitorLocation == VisitorLocation.InGameDisconnected).GroupBy(t => t.CookieId).Count(),
                     FirstTimePlayers = firstTimePlayers,
                     RepeatPlayers = repeatPlayers
                 });
@@ -96,9 +97,7 @@ namespace HollywoodQuizServer.Controllers
             {
                 var visitorRecordsDate = visitorRecords.Where(t => t.Date.Date == date.Date);
 
-                // Select over GamePlayers yields one element per game, so this counts the day's
-                // games, not their players.
-                var totalGamePlayers = context.Game.Where(t => t.StartTime.Date == date.Date).Include(t => t.GamePlayers).Select(t => t.GamePlayers).Count();
+                var totalGamePlayers = context.Game.Where(t => t.StartTime.Date == date.Date).Include(t => t.GamePlayers).SelectMany(t => t.GamePlayers).Count();
                 
                 var playersDisconnected = visitorRecordsDate.Where(t => t.VisitorLocation == VisitorLocation.InGameDisconnected)
                     .GroupBy(t => t.CookieId).Count();
@@ -139,10 +138,7 @@ namespace HollywoodQuizServer.Controllers
         [HttpPost("playerCount")]
         public IActionResult PlayerCount(DailyViewRequest request)
         {
-            // Both bounds are exclusive and compare full timestamps, so a record exactly at
-            // FromDate, or on ToDate's day at or after ToDate's time, is left out even though that
-            // day appears in the result.
-            var visitorRecord = context.VisitorRecord.Where(t => t.Date > request.FromDate && t.Date < request.ToDate)
+            var visitorRecord = context.VisitorRecord.Where(t => t.Date >= request.FromDate.Date && t.Date < request.ToDate.Date.AddDays(1))
                 .Where(t => t.VisitorLocation == VisitorLocation.EnterGame)
                 .ToList();
             var visitorRecordGroupByPlayer = visitorRecord.GroupBy(t => t.CookieId);
@@ -232,9 +228,6 @@ namespace HollywoodQuizServer.Controllers
             public DateTime Day { get; internal set; }
             public int UniquePlayerEntered { get; internal set; }
             public int UniquePlayerInGameDay { get; internal set; }
-            /// <summary>
-            /// Never set in DailyView, so it always serialises as zero.
-            /// </summary>
             public int DisconnectedGameDay { get; internal set; }
             public int FirstTimePlayers { get; internal set; }
             public int RepeatPlayers { get; internal set; }

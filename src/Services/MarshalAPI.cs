@@ -9,7 +9,7 @@ namespace HollywoodQuizServer.Services
 {
     public class MarshalAPI{
 				
-				private string _baseURL = "https://content-api.example/dev/v2/content/item/";
+				private string _baseURL = Environment.GetEnvironmentVariable("MARSHAL_API_URL") ?? "https://content-api.example/dev/v2/content/item/";
 				private string _token  = "YOUR_API_KEY";
 				private HttpClient _client = new HttpClient();
 

@@ -35,7 +35,7 @@ namespace HollywoodQuizServer.Services
 
                 if (location == VisitorLocation.VisitorChat)
                 {
-                    VisitorRecords hasChatRecord = _context.VisitorRecord.Where(t => t.CookieId == user.CookieId).FirstOrDefault();
+                    VisitorRecords hasChatRecord = _context.VisitorRecord.Where(t => t.CookieId == user.CookieId).Where(t => t.VisitorLocation == VisitorLocation.VisitorChat).FirstOrDefault();
                     if (hasChatRecord != null)
                     {
                         return;

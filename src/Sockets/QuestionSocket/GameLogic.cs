@@ -219,9 +219,8 @@ namespace HollywoodQuizServer.Sockets.QuestionSocket
                 }
                 await SendStatus();
 
-                // Here the cursor is not yet incremented, so this runs only if it already reached
-                // QuestionsPerGame. The end check below resets the cursor before that can happen.
-                if (_questionCursor >= _gameConfig.QuestionsPerGame)
+                // Here the cursor is not yet incremented: the last question is at QuestionsPerGame - 1.
+                if (_questionCursor + 1 >= _gameConfig.QuestionsPerGame)
                 {
                     foreach (var player in Game.GamePlayers)
                     {
@@ -418,9 +417,7 @@ namespace HollywoodQuizServer.Sockets.QuestionSocket
                         WinPrice = firstTierWonPricePrePlayer,
                         Top3Players = top3Players
                     });
-                    // The stored WonPrice is the whole tier share, not the per-player amount sent
-                    // to the client.
-                    player.WonPrice = jackpot / 100 * firstTierPriceDevision;
+                    player.WonPrice = firstTierWonPricePrePlayer;
                     player.WonTier = WonTierType.FirstTierCashPrice;
                 }
                 else if (secondTierWonPlayers.Contains(player))
@@ -433,8 +430,8 @@ namespace HollywoodQuizServer.Sockets.QuestionSocket
                         WinPrice = secondTierWonPricePerPlayer,
                         Top3Players = top3Players
                     });
-                    player.WonPrice = jackpot / 100 * secondTierPriceDevision;
-                    player.WonTier = WonTierType.FirstTierCashPrice;
+                    player.WonPrice = secondTierWonPricePerPlayer;
+                    player.WonTier = WonTierType.SecondTierCashPrice;
                 }
                 else
                 {
@@ -450,6 +447,7 @@ namespace HollywoodQuizServer.Sockets.QuestionSocket
                     player.WonTier = WonTierType.NoCashPrice;
                 }
             }
+            Game.GameState = GameStateType.Finishied;
             // Saves the tier and prize fields through a fresh context, since the players were
             // loaded elsewhere.
             var dbContext = DatabaseContextPoolService.GetContext();
