@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Installs Debian's MariaDB when missing, starts it and makes the databases and user of appsettings.json.
 set -eu
-if ! command -v mariadbd >/dev/null 2>&1; then
+if ! dpkg -s mariadb-server >/dev/null 2>&1; then
   apt-get update -qq
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq mariadb-server >/dev/null
 fi

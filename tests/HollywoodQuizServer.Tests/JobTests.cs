@@ -146,7 +146,8 @@ namespace HollywoodQuizServer.Tests
         {
             var players = await JoinNextGame("cancel-cookie");
             await players[0].Entry.Next("GameCanceled", seconds: ServerFixture.LobbySeconds + 3);
-            Assert.Equal(0, players[0].Entry.Conn.State == HubConnectionState.Connected && players[0].Entry.Received("StartGame") ? 1 : 0);
+            Assert.False(players[0].Entry.Received("StartGame"));
+            await players[0].Entry.DisposeAsync();
         }
 
         static Dictionary<string, string> StubQuestions()
