@@ -33,8 +33,7 @@ namespace HollywoodQuizServer.Tests
 
         public ServerFixture()
         {
-            var connection = Environment.GetEnvironmentVariable("TEST_CONNECTION_STRING")
-                ?? "Server=127.0.0.1;Port=3306;Database=hollywoodquiz_test;User=hollywoodquiz;Password=hollywoodquiz";
+            var connection = "Server=127.0.0.1;Port=3306;Database=hollywoodquiz_test;User=hollywoodquiz;Password=hollywoodquiz";
             var options = new DbContextOptionsBuilder<HollywoodQuizContext>()
                 .UseMySql(connection, ServerVersion.AutoDetect(connection)).Options;
             new HollywoodQuizContext(options).Database.EnsureDeleted();
