@@ -16,6 +16,7 @@ namespace HollywoodQuizServer.Sockets
         private static GameConfig _gameConfig;
         private static int _elapsedTime;
         private static Games _currentGame = new Games { GameState = GameStateType.Current };
+        private static readonly object _joinLock = new object();
 
         private IHubContext<EntrySocket.EntrySocket> _entrySocket;
         private IHubContext<QuestionSocket.QuestionSocket> _questionSocket;
@@ -107,10 +108,14 @@ namespace HollywoodQuizServer.Sockets
                 LastSocketId = connectionId,
                 UserId = userID
             };
-            _currentGame.GamePlayers.Add(playerGame);
-            _currentGame.Jackpot = CalculateJackpot();
-            _context.Game.Update(_currentGame);
-            _context.SaveChanges();
+            lock (_joinLock)
+            {
+                _currentGame.GamePlayers.Add(playerGame);
+                _currentGame.Jackpot = CalculateJackpot();
+                HollywoodQuizContext context = DatabaseContextPoolService.GetContext();
+                context.Game.Update(_currentGame);
+                context.SaveChanges();
+            }
             await _entrySocket.Clients.Client(connectionId).SendAsync("AssignedToNextGame"); // enable game button & disable waiting icon
 
             // issue token and send it to user
@@ -154,15 +159,16 @@ namespace HollywoodQuizServer.Sockets
 
         internal async Task<Users> CreateUserIfNotAsync(string connectionId, string cookieId)
         {
-            var exittUser = _context.User.Where(t => t.CookieId == cookieId).FirstOrDefault();
+            HollywoodQuizContext context = DatabaseContextPoolService.GetContext();
+            var exittUser = context.User.Where(t => t.CookieId == cookieId).FirstOrDefault();
             if (exittUser == null)
             {
                 exittUser = new Users
                 {
                     CookieId = cookieId
                 };
-                _context.User.Add(exittUser);
-                _context.SaveChanges();
+                context.User.Add(exittUser);
+                context.SaveChanges();
             }
             // issue token and send it to user
             string jwt = HelperMethodService.CreateSessionToken("0", exittUser.Id.ToString(), UserRoles.Player);

@@ -150,6 +150,20 @@ namespace HollywoodQuizServer.Tests
             await players[0].Entry.DisposeAsync();
         }
 
+        [Fact]
+        public async Task PlayersWhoRegisterAndJoinAtOnceAreEachInTheLobbyOnce()
+        {
+            var tokens = await Task.WhenAll(Enumerable.Range(0, 4).Select(i => ServerFixture.Register("rush-" + i)));
+            var entries = await Task.WhenAll(tokens.Select(t => Client.Connect("/hub/entry", t, "NextGameStartTime", "AuthResult")));
+            await entries[0].Next("NextGameStartTime", t => t.GetProperty("now").GetInt32() == ServerFixture.LobbySeconds);
+            await Task.WhenAll(entries.Select(e => e.Conn.InvokeAsync("AssignedToNextGame")));
+            var ids = (await Task.WhenAll(entries.Select(async e => ServerFixture.Claim((await e.Next("AuthResult")).GetString(), "nameid")))).ToList();
+            using var db = ServerFixture.Db();
+            var gameId = db.GamePlayer.Where(t => ids.Contains(t.Id)).Select(t => t.GameId).Distinct().Single();
+            Assert.Equal(ids.OrderBy(t => t), db.GamePlayer.Where(t => t.GameId == gameId).Select(t => t.Id).OrderBy(t => t).ToList());
+            foreach (var entry in entries) await entry.DisposeAsync();
+        }
+
         static Dictionary<string, string> StubQuestions()
         {
             var dir = new DirectoryInfo(AppContext.BaseDirectory);
@@ -206,6 +220,10 @@ namespace HollywoodQuizServer.Tests
                 await winner.Conn.InvokeAsync("CheckGameStatus");
             }
             await winner.Next("NoGameFound", seconds: 1);
+
+            // A later lobby's join must not write an older state back over the finished game.
+            var later = await JoinNextGame("game-later");
+            await later[0].Entry.DisposeAsync();
 
             using var db = ServerFixture.Db();
             var ids = players.Select(p => ServerFixture.Claim(p.Token, "nameid")).ToList();
