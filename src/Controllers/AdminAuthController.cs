@@ -5,6 +5,7 @@ using HollywoodQuizServer.Services;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Cors;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 
@@ -25,11 +26,11 @@ namespace HollywoodQuizServer.Controllers
         public IActionResult Auth(AdminAuthRequest request)
         {
             Users admin = _context.User
-                .Where(t => t.Username == request.Username &&
-                t.Password == request.Password)
+                .Where(t => t.Username == request.Username)
                 .Where(t => t.UserRole == UserRoles.Admin)
                 .FirstOrDefault();
-            if(admin != null)
+            // The stored password is a salted hash made by PasswordHasher.
+            if(admin != null && new PasswordHasher<Users>().VerifyHashedPassword(admin, admin.Password, request.Password) != PasswordVerificationResult.Failed)
             {
                 var token = HelperMethodService.CreateSessionToken("0", admin.Id.ToString(), UserRoles.Admin);
                 return Ok(new { token });

@@ -6,6 +6,7 @@ using Microsoft.AspNetCore.SignalR;
 using Microsoft.Extensions.DependencyInjection;
 using System;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace HollywoodQuizServer.Sockets
@@ -16,7 +17,7 @@ namespace HollywoodQuizServer.Sockets
         private static GameConfig _gameConfig;
         private static int _elapsedTime;
         private static Games _currentGame = new Games { GameState = GameStateType.Current };
-        private static readonly object _joinLock = new object();
+        private static readonly SemaphoreSlim _joinLock = new SemaphoreSlim(1, 1);
 
         private IHubContext<EntrySocket.EntrySocket> _entrySocket;
         private IHubContext<QuestionSocket.QuestionSocket> _questionSocket;
@@ -52,23 +53,32 @@ namespace HollywoodQuizServer.Sockets
                 // GAME END
                 if (_elapsedTime <= 0)
                 {
-                    // reset timer
-                    _elapsedTime = _gameConfig.MaxGameStartTime;
-                    // game start
-                    if (_currentGame.GamePlayers.Count >= _gameConfig.MaxPlayerCountToStartGame)
+                    // joins wait until the closing game is handed on and a new one is open
+                    await _joinLock.WaitAsync();
+                    try
                     {
-                        // set new session records
-                        await ChangeCurrentSessionState();
-                        await NotifyGameStart();
+                        // reset timer
+                        _elapsedTime = _gameConfig.MaxGameStartTime;
+                        // game start
+                        if (_currentGame.GamePlayers.Count >= _gameConfig.MaxPlayerCountToStartGame)
+                        {
+                            // set new session records
+                            await ChangeCurrentSessionState();
+                            await NotifyGameStart();
+                        }
+                        else
+                        {
+                            await RefundPlayer();
+                            await NotifyGameCancel();
+                        }
+                        // game end
+                        CreateNewSession();
+                        await NotifyPlayerConnect();
                     }
-                    else
+                    finally
                     {
-                        await RefundPlayer();
-                        await NotifyGameCancel();
+                        _joinLock.Release();
                     }
-                    // game end
-                    CreateNewSession();
-                    await NotifyPlayerConnect();
                 }
                 else
                 {
@@ -108,13 +118,18 @@ namespace HollywoodQuizServer.Sockets
                 LastSocketId = connectionId,
                 UserId = userID
             };
-            lock (_joinLock)
+            await _joinLock.WaitAsync();
+            try
             {
                 _currentGame.GamePlayers.Add(playerGame);
                 _currentGame.Jackpot = CalculateJackpot();
                 HollywoodQuizContext context = DatabaseContextPoolService.GetContext();
                 context.Game.Update(_currentGame);
                 context.SaveChanges();
+            }
+            finally
+            {
+                _joinLock.Release();
             }
             await _entrySocket.Clients.Client(connectionId).SendAsync("AssignedToNextGame"); // enable game button & disable waiting icon
 

@@ -7,6 +7,7 @@ using System.Net;
 using System.Text.Json;
 using System.Threading.Tasks;
 using HollywoodQuizServer.Models;
+using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.EntityFrameworkCore;
 using Xunit;
@@ -32,8 +33,9 @@ namespace HollywoodQuizServer.Tests
             {
                 if (!db.User.Any(t => t.Username == "admin"))
                 {
-                    db.User.Add(new Users { Username = "admin", Password = "secret", UserRole = UserRoles.Admin });
-                    db.User.Add(new Users { Username = "player", Password = "secret", UserRole = UserRoles.Player });
+                    var hash = new PasswordHasher<Users>().HashPassword(null, "secret");
+                    db.User.Add(new Users { Username = "admin", Password = hash, UserRole = UserRoles.Admin });
+                    db.User.Add(new Users { Username = "player", Password = hash, UserRole = UserRoles.Player });
                     db.SaveChanges();
                 }
             }
@@ -153,7 +155,8 @@ namespace HollywoodQuizServer.Tests
         [Fact]
         public async Task PlayersWhoRegisterAndJoinAtOnceAreEachInTheLobbyOnce()
         {
-            var tokens = await Task.WhenAll(Enumerable.Range(0, 4).Select(i => ServerFixture.Register("rush-" + i)));
+            var cookies = Enumerable.Range(0, 4).Select(i => "rush-" + i).ToList();
+            var tokens = await Task.WhenAll(cookies.Select(ServerFixture.Register));
             var entries = await Task.WhenAll(tokens.Select(t => Client.Connect("/hub/entry", t, "NextGameStartTime", "AuthResult")));
             await entries[0].Next("NextGameStartTime", t => t.GetProperty("now").GetInt32() == ServerFixture.LobbySeconds);
             await Task.WhenAll(entries.Select(e => e.Conn.InvokeAsync("AssignedToNextGame")));
@@ -161,6 +164,35 @@ namespace HollywoodQuizServer.Tests
             using var db = ServerFixture.Db();
             var gameId = db.GamePlayer.Where(t => ids.Contains(t.Id)).Select(t => t.GameId).Distinct().Single();
             Assert.Equal(ids.OrderBy(t => t), db.GamePlayer.Where(t => t.GameId == gameId).Select(t => t.Id).OrderBy(t => t).ToList());
+            // Each join's EnterGame record is written before its call returns.
+            Assert.Equal(4, db.VisitorRecord.Count(t => cookies.Contains(t.CookieId) && t.VisitorLocation == VisitorLocation.EnterGame));
+            foreach (var entry in entries) await entry.DisposeAsync();
+        }
+
+        [Fact]
+        public async Task PlayersWhoJoinAsTheLobbyClosesAreEachInOneGameOrTheNext()
+        {
+            var tokens = await Task.WhenAll(Enumerable.Range(0, 16).Select(i => ServerFixture.Register("closing-" + i)));
+            var entries = await Task.WhenAll(tokens.Select(t => Client.Connect("/hub/entry", t, "NextGameStartTime", "AuthResult", "StartGame")));
+            // Two join first so the game starts; the lobby closes a second after its countdown shows 0,
+            // and the others join from just before that to just after.
+            await Task.WhenAll(entries.Take(2).Select(e => e.Conn.InvokeAsync("AssignedToNextGame")));
+            await entries[0].Next("NextGameStartTime", t => t.GetProperty("now").GetInt32() == 0);
+            await Task.Delay(900);
+            var joins = new List<Task>();
+            foreach (var entry in entries.Skip(2))
+            {
+                joins.Add(entry.Conn.InvokeAsync("AssignedToNextGame"));
+                await Task.Delay(10);
+            }
+            await Task.WhenAll(joins);
+            await entries[0].Next("NextGameStartTime", t => t.GetProperty("now").GetInt32() == ServerFixture.LobbySeconds - 1);
+            var ids = (await Task.WhenAll(entries.Select(async e => ServerFixture.Claim((await e.Next("AuthResult")).GetString(), "nameid")))).ToList();
+            using var db = ServerFixture.Db();
+            var games = db.GamePlayer.Where(t => ids.Contains(t.Id)).ToList().GroupBy(t => t.GameId);
+            // The players of the game that started all got StartGame; those of the next lobby not yet.
+            foreach (var game in games) Assert.Single(game.Select(p => entries[ids.IndexOf(p.Id)].Received("StartGame")).Distinct());
+            Assert.Equal(16, games.Sum(t => t.Count()));
             foreach (var entry in entries) await entry.DisposeAsync();
         }
 
@@ -214,12 +246,7 @@ namespace HollywoodQuizServer.Tests
             Assert.Equal((1, 1.8m), (winnerFinal.GetProperty("tier").GetInt32(), winnerFinal.GetProperty("winPrice").GetDecimal()));
             Assert.Equal((0, 0m), (loserFinal.GetProperty("tier").GetInt32(), loserFinal.GetProperty("winPrice").GetDecimal()));
             // The game is saved and leaves the pool just after FinalScore is sent.
-            for (int i = 0; i < 20 && !winner.Received("NoGameFound"); i++)
-            {
-                await Task.Delay(250);
-                await winner.Conn.InvokeAsync("CheckGameStatus");
-            }
-            await winner.Next("NoGameFound", seconds: 1);
+            await UntilNoGameFound(winner);
 
             // A later lobby's join must not write an older state back over the finished game.
             var later = await JoinNextGame("game-later");
@@ -240,6 +267,40 @@ namespace HollywoodQuizServer.Tests
             var records = db.VisitorRecord.Where(t => cookies.Contains(t.CookieId)).Select(t => t.VisitorLocation).ToList();
             Assert.Equal(2, records.Count(t => t == VisitorLocation.EnterGame));
             Assert.Equal(2, records.Count(t => t == VisitorLocation.InGame));
+            foreach (var hub in hubs) await hub.DisposeAsync();
+            foreach (var player in players) await player.Entry.DisposeAsync();
+        }
+
+        static async Task UntilNoGameFound(Client hub)
+        {
+            for (int i = 0; i < 20 && !hub.Received("NoGameFound"); i++)
+            {
+                await Task.Delay(250);
+                await hub.Conn.InvokeAsync("CheckGameStatus");
+            }
+            await hub.Next("NoGameFound", seconds: 1);
+        }
+
+        [Fact]
+        public async Task AGameWhoseContentApiFailsLeavesThePool()
+        {
+            var players = await JoinNextGame("broken-1", "broken-2");
+            // The game made when the lobby closes asks a content API that is not there.
+            var contentApi = Environment.GetEnvironmentVariable("MARSHAL_API_URL");
+            Environment.SetEnvironmentVariable("MARSHAL_API_URL", "http://127.0.0.1:9/");
+            try
+            {
+                foreach (var player in players) await player.Entry.Next("StartGame", seconds: ServerFixture.LobbySeconds + 3);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("MARSHAL_API_URL", contentApi);
+            }
+            var hubs = new List<Client>();
+            foreach (var player in players) hubs.Add(await Client.Connect("/hub/question", player.Token, "GamePlayers", "GameInProgress", "NoGameFound"));
+            foreach (var hub in hubs) await hub.Conn.InvokeAsync("RequestToStartGame");
+            await hubs[0].Next("GamePlayers");
+            await UntilNoGameFound(hubs[0]);
             foreach (var hub in hubs) await hub.DisposeAsync();
             foreach (var player in players) await player.Entry.DisposeAsync();
         }

@@ -120,6 +120,9 @@ namespace HollywoodQuizServer.Tests
             Assert.Equal("4.59/FirstTierCashPrice 0.81/SecondTierCashPrice 0/NoCashPrice 0/NoCashPrice 0/NoCashPrice 0/NoCashPrice",
                 await Settle(5.4m, 200, 180, 100, 50, 0, 0));
             Assert.Equal(string.Join(" ", Enumerable.Repeat("0.9/FirstTierCashPrice", 5)), await Settle(4.5m, 100, 100, 100, 100, 100));
+            // Two leaders and one close player: the first tier, also in the second tier, is not counted twice.
+            Assert.Equal("4.05/FirstTierCashPrice 4.05/FirstTierCashPrice 0.9/SecondTierCashPrice 0/NoCashPrice 0/NoCashPrice",
+                await Settle(9m, 200, 200, 180, 0, 0));
             Assert.Equal("0/NoCashPrice 0/NoCashPrice", await Settle(1.8m, 0, 0));
         }
 

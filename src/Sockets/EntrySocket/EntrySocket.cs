@@ -17,7 +17,7 @@ namespace HollywoodQuizServer.Sockets.EntrySocket
         }
 
         [Authorize]
-        public async void AssignedToNextGame()
+        public async Task AssignedToNextGame()
         {
             var userId = Context.User.GetUserId();
             await EntrySocketLogics.Instant.AssignPlayerToNextGame(Context.ConnectionId, userId);

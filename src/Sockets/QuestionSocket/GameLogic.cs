@@ -20,8 +20,8 @@ namespace HollywoodQuizServer.Sockets.QuestionSocket
     public class GameLogic
     {
         /// <summary>
-        /// Shared by every hub connection and every game loop. The shown code adds, removes and
-        /// iterates this list with no lock.
+        /// Shared by every hub connection and every game loop, so every add, remove and search
+        /// holds its lock.
         /// </summary>
         private static readonly List<GameLogic> InstancePool = new List<GameLogic>();
         private readonly MarshalAPI _marshal = new MarshalAPI();
@@ -50,7 +50,7 @@ namespace HollywoodQuizServer.Sockets.QuestionSocket
             _gameConfig = gameConfig;
             var instant = new GameLogic();
             await instant.InitializedAllPendingSession();
-            InstancePool.Add(instant);
+            lock (InstancePool) InstancePool.Add(instant);
             instant._socket = questionSocket;
             return instant;
         }
@@ -62,13 +62,18 @@ namespace HollywoodQuizServer.Sockets.QuestionSocket
         public static GameLogic GetInstantByPlayer(int playerId)
         {
             GameLogic instant = null;
-            foreach (var game in InstancePool)
+            lock (InstancePool)
             {
-                foreach (var player in game.Game.GamePlayers)
+                foreach (var game in InstancePool)
                 {
-                    if (player.Id == playerId)
+                    // A game enters the pool before AddPlayers loads it.
+                    if (game.Game == null) { continue; }
+                    foreach (var player in game.Game.GamePlayers)
                     {
-                        instant = game;
+                        if (player.Id == playerId)
+                        {
+                            instant = game;
+                        }
                     }
                 }
             }
@@ -124,14 +129,19 @@ namespace HollywoodQuizServer.Sockets.QuestionSocket
 
         /// <summary>
         /// The flag makes this idempotent, since both PrepareToStartGame and its 10s fallback call
-        /// it. The loop is started without await so this returns at once.
+        /// it. The loop is started without await so this returns at once; a loop that fails takes
+        /// its game out of the pool and writes its error to the console.
         /// </summary>
         public async Task StartGame()
         {
             if (!_isLoopInitialized)
             {
                 _isLoopInitialized = true;
-                LoopAsync();
+                LoopAsync().ContinueWith(t =>
+                {
+                    lock (InstancePool) InstancePool.Remove(this);
+                    Console.Error.WriteLine(t.Exception);
+                }, TaskContinuationOptions.OnlyOnFaulted);
             }
 
             await Task.CompletedTask;
@@ -143,7 +153,7 @@ namespace HollywoodQuizServer.Sockets.QuestionSocket
         /// </summary>
         public async Task AssignPlayerToGroup(Microsoft.AspNetCore.SignalR.HubCallerContext context, IGroupManager group)
         {
-            _connectedPlayerCount++;
+            System.Threading.Interlocked.Increment(ref _connectedPlayerCount);
             Game.GamePlayers.Where(t => t.Id == context.User.GetPlayerId()).First().LastSocketId = context.ConnectionId;
             await group.AddToGroupAsync(context.ConnectionId, Game.Id.ToString());
         }
@@ -249,7 +259,7 @@ namespace HollywoodQuizServer.Sockets.QuestionSocket
                 {
                     _questionCursor = 0;
                     await GameEnd();
-                    InstancePool.Remove(this);
+                    lock (InstancePool) InstancePool.Remove(this);
                     break;
                 }
 
@@ -372,8 +382,9 @@ namespace HollywoodQuizServer.Sockets.QuestionSocket
                 secondTierWonPlayers = gamePlayers.Where(t => t.PlayerLogic.GetTotalScore() >= secondTierMinScore).ToList();
             }
 
-            //no one won
-            if (firstTierWonPlayers.Count + secondTierWonPlayers.Count == gamePlayers.Count)
+            //no one won: the second tier holds the first tier's players too, so the sum counts each
+            //player once only when the second tier is empty
+            if (secondTierWonPlayers.Count == 0 && firstTierWonPlayers.Count + secondTierWonPlayers.Count == gamePlayers.Count)
             {
                 firstTierWonPlayers = new List<GamePlayers>();
                 secondTierWonPlayers = new List<GamePlayers>();

@@ -52,12 +52,15 @@ namespace HollywoodQuizServer.Sockets.QuestionSocket
         }
 
         /// <summary>
-        /// There is no null check, so a player with no live game makes this throw.
+        /// An answer from a player with no live game is dropped.
         /// </summary>
         public async Task PlayerSendAnswer(string answer)
         {
             var gameLogic = GameLogic.GetInstantByPlayer(Context.User.GetPlayerId());
-            await gameLogic.PlayerSendAnswer(Context.User.GetPlayerId(), answer);
+            if (gameLogic != null)
+            {
+                await gameLogic.PlayerSendAnswer(Context.User.GetPlayerId(), answer);
+            }
         }
 
         /// <summary>
