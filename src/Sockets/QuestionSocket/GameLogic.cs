@@ -382,9 +382,9 @@ namespace HollywoodQuizServer.Sockets.QuestionSocket
                 secondTierWonPlayers = gamePlayers.Where(t => t.PlayerLogic.GetTotalScore() >= secondTierMinScore).ToList();
             }
 
-            //no one won: the second tier holds the first tier's players too, so the sum counts each
-            //player once only when the second tier is empty
-            if (secondTierWonPlayers.Count == 0 && firstTierWonPlayers.Count + secondTierWonPlayers.Count == gamePlayers.Count)
+            //no one won: the second tier holds the first tier's players too, so the tiers cover
+            //every player once only when the second tier is empty and all are in the first
+            if (secondTierWonPlayers.Count == 0 && firstTierWonPlayers.Count == gamePlayers.Count)
             {
                 firstTierWonPlayers = new List<GamePlayers>();
                 secondTierWonPlayers = new List<GamePlayers>();
