@@ -8,13 +8,13 @@ namespace HollywoodQuizServer.Extensions
     {
         public static int GetPlayerId(this ClaimsPrincipal principal) {
             if (principal == null) throw new ArgumentNullException(nameof(principal));
-            return Convert.ToInt32(principal.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier")?.Value);
+            return Convert.ToInt32(principal.FindFirst(ClaimTypes.NameIdentifier)?.Value);
         }
 
         public static int GetUserId(this ClaimsPrincipal principal)
         {
             if (principal == null) throw new ArgumentNullException(nameof(principal));
-            return Convert.ToInt32(principal.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/name")?.Value);
+            return Convert.ToInt32(principal.FindFirst(ClaimTypes.Name)?.Value);
         }
     }
 }

@@ -19,17 +19,17 @@ namespace HollywoodQuizServer.Services
 
             List<Claim> claims = new List<Claim>(){
     
-                new Claim("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier", gamePlayerId),
-                new Claim("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/name", userId)
+                new Claim(ClaimTypes.NameIdentifier, gamePlayerId),
+                new Claim(ClaimTypes.Name, userId)
                     };
 
             if (userRole == UserRoles.Admin)
             {
-                claims.Add(new Claim("http://schemas.microsoft.com/ws/2008/06/identity/claims/role", "Administrator"));
+                claims.Add(new Claim(ClaimTypes.Role, "Administrator"));
             }
             else if (userRole == UserRoles.Player)
             {
-                claims.Add(new Claim("http://schemas.microsoft.com/ws/2008/06/identity/claims/role", "Player"));
+                claims.Add(new Claim(ClaimTypes.Role, "Player"));
             }
 
             var tokenDescriptor = new SecurityTokenDescriptor
