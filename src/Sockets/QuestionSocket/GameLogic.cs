@@ -401,8 +401,8 @@ namespace HollywoodQuizServer.Sockets.QuestionSocket
 
             // Example: jackpot 1000, 30% share, 3 second-tier players gives 300 / 3 = 100 each.
             // One first-tier player then gets 700 / 1 + 100 = 800 in the message.
-            decimal secondTierWonPricePerPlayer = ((secondTierPriceDevision != 0 && secondTierWonPlayers.Count != 0) ? ((jackpot / 100) * secondTierPriceDevision) / (decimal)secondTierWonPlayers.Count : 0);
-            decimal firstTierWonPricePrePlayer = ((firstTierPriceDevision != 0) ? ((jackpot / 100) * firstTierPriceDevision) / (decimal)firstTierWonPlayers.Count + secondTierWonPricePerPlayer : 0);
+            decimal secondTierWonPricePerPlayer = ((secondTierPriceDevision != 0 && secondTierWonPlayers.Count != 0) ? ((jackpot / 100) * secondTierPriceDevision) / secondTierWonPlayers.Count : 0);
+            decimal firstTierWonPricePrePlayer = ((firstTierPriceDevision != 0) ? ((jackpot / 100) * firstTierPriceDevision) / firstTierWonPlayers.Count + secondTierWonPricePerPlayer : 0);
             foreach (var player in gamePlayers)
             {
                 var playerPosition = 0;
@@ -416,7 +416,7 @@ namespace HollywoodQuizServer.Sockets.QuestionSocket
 
                 // The position is the share of players with a strictly higher score. Example: 2
                 // higher out of 10 gives 20.
-                var playerPositionPresentage = (int)(((float)playerPosition / (float)gamePlayers.Count) * 100);
+                var playerPositionPresentage = (int)(((float)playerPosition / gamePlayers.Count) * 100);
 
                 if (firstTierWonPlayers.Contains(player))
                 {

@@ -141,7 +141,7 @@ namespace HollywoodQuizServer.Sockets.QuestionSocket.PlayerLogic
 
         private PlayerAnswerReturnType CalculateCorrectPoint(int cursor, int time, int totalQuestionTime)
         {
-            int cursorPlusOne = (int)(cursor + 1);
+            int cursorPlusOne = cursor + 1;
             int questionTimer = totalQuestionTime - 1;
 
             decimal initialAmout = 0;
@@ -158,7 +158,7 @@ namespace HollywoodQuizServer.Sockets.QuestionSocket.PlayerLogic
                 initialAmout = 500;
             }
 
-            decimal convertValue = questionTimer > 0 ? ((initialAmout / (decimal)(questionTimer)) * (decimal)time) : 0;
+            decimal convertValue = questionTimer > 0 ? ((initialAmout / questionTimer) * time) : 0;
             int gainPoints = decimal.ToInt32(convertValue);
 
             return new PlayerAnswerReturnType
@@ -172,7 +172,7 @@ namespace HollywoodQuizServer.Sockets.QuestionSocket.PlayerLogic
         {
             List<string> note = new List<string>();
 
-            int cursorPlusOne = (int)(cursor + 1);
+            int cursorPlusOne = cursor + 1;
             int initialAmout = 0;
             if (cursorPlusOne > 0 && cursorPlusOne < 5)
             {
