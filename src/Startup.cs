@@ -90,8 +90,6 @@ namespace HollywoodQuizServer
                 {
                     OnMessageReceived = context =>
                     {
-                        var accessToken = context.Request.Headers;
-
                         var probablyAccessToken = context.Request.Query["access_token"];
 
                         var path = context.HttpContext.Request.Path;
@@ -101,7 +99,7 @@ namespace HollywoodQuizServer
                         {
                             context.Token = probablyAccessToken;
                         }
-                        return System.Threading.Tasks.Task.CompletedTask;
+                        return Task.CompletedTask;
                     }
                 };
 

@@ -30,7 +30,6 @@ namespace HollywoodQuizServer.Services
 				private async Task<MarshalObject> GetFromAPIAsync(string endPoint)
                 {
 						HttpResponseMessage respond = await _client.GetAsync(GetURL(endPoint));
-            string test = await respond.Content.ReadAsStringAsync();
             if (respond.IsSuccessStatusCode)
             {
 								MarshalObject data = await respond.Content.ReadAsAsync<MarshalObject>();
@@ -74,7 +73,7 @@ namespace HollywoodQuizServer.Services
                 //UPDATES MARSHAL API WITH RIGHT AND WRONG ANSWER DATA
                 public async Task<bool> UpdateMarshalApi(int marshalId, int correctCount, int incorrectCount)
                 {
-                    MarshalObject data = await GetFromAPIAsync($"{marshalId}/stats/{correctCount}/{incorrectCount}");
+                    await GetFromAPIAsync($"{marshalId}/stats/{correctCount}/{incorrectCount}");
                     return true;
                 }
     }

@@ -18,7 +18,7 @@ namespace HollywoodQuizServer.Sockets.ChatSocket
             await Clients.Others.SendAsync("ReceiveMessageToLobby", new Message { Body = message, ConnectionId = Context.ConnectionId, Name = "User", Time = DateTime.Now.Ticks });
             await Clients.Caller.SendAsync("ReceiveMessageToLobby", new Message { Body = message, ConnectionId = Context.ConnectionId, Name = "You", Time = DateTime.Now.Ticks });
             var userId = Context.User.GetUserId();
-            _visitorRecord.AddRecord(Context.User.GetUserId(), VisitorLocation.VisitorChat);
+            _visitorRecord.AddRecord(userId, VisitorLocation.VisitorChat);
         }
     }
 

@@ -151,14 +151,14 @@ namespace HollywoodQuizServer.Sockets.QuestionSocket
         /// Each connection counts once, so a reconnect raises the count above the player total. The
         /// last socket id is recorded for the player. First throws if the user is not in this game.
         /// </summary>
-        public async Task AssignPlayerToGroup(Microsoft.AspNetCore.SignalR.HubCallerContext context, IGroupManager group)
+        public async Task AssignPlayerToGroup(HubCallerContext context, IGroupManager group)
         {
             System.Threading.Interlocked.Increment(ref _connectedPlayerCount);
             Game.GamePlayers.Where(t => t.Id == context.User.GetPlayerId()).First().LastSocketId = context.ConnectionId;
             await group.AddToGroupAsync(context.ConnectionId, Game.Id.ToString());
         }
 
-        public async Task MyPlayerId(Microsoft.AspNetCore.SignalR.HubCallerContext context)
+        public async Task MyPlayerId(HubCallerContext context)
         {
             await _socket.Clients.Client(context.ConnectionId).SendAsync("YourPlayerId", context.User.GetPlayerId());
         }
@@ -240,8 +240,7 @@ namespace HollywoodQuizServer.Sockets.QuestionSocket
 
                 foreach (var player in Game.GamePlayers)
                 {
-                    var correctAnswer = _correctAnswer;
-                    await player.PlayerLogic.AnswerReveal(correctAnswer);
+                    await player.PlayerLogic.AnswerReveal(_correctAnswer);
                 }
 
                 

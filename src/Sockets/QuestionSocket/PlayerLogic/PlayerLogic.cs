@@ -24,7 +24,6 @@ namespace HollywoodQuizServer.Sockets.QuestionSocket.PlayerLogic
 
         public async Task AnswerReveal(string correctAnswer)
         {
-            HollywoodQuizContext dbContext = DatabaseContextPoolService.GetContext();
             var thisPlayerScore = Player.GamePlayerScores
                 .Where(t => t.GamePlayerId == Player.Id)
                 .Select(t => t.Score)
