@@ -78,7 +78,7 @@ namespace HollywoodQuizServer
                 x.SaveToken = true;
                 x.TokenValidationParameters = new TokenValidationParameters
                 {
-                    IssuerSigningKey = new SymmetricSecurityKey(AuthConfig.Salt),
+                    IssuerSigningKey = new SymmetricSecurityKey(AuthConfig.SigningKey),
                     ValidIssuer = AuthConfig.Issuer,
                     ValidAudience = AuthConfig.Audience,
                     ValidateIssuerSigningKey = true,

@@ -15,7 +15,7 @@ namespace HollywoodQuizServer.Services
         public static string CreateSessionToken(string gamePlayerId, string userId, UserRoles userRole)
         {
             var tokenHandler = new JwtSecurityTokenHandler();
-            var key = AuthConfig.Salt;
+            var key = AuthConfig.SigningKey;
 
             List<Claim> claims = new List<Claim>(){
     

@@ -33,7 +33,7 @@ namespace HollywoodQuizServer.Sockets.QuestionSocket
         private static GameConfig _gameConfig;
         private int _marshalId = 0;
         private int _questionCursor = 0;
-        private int _maxQuestionDisplayTime = 0;
+        private int _questionTimeLeft = 0;
         private int _connectedPlayerCount = 0;
         private string _correctAnswer;
         private IHubContext<QuestionSocket> _socket;
@@ -87,7 +87,7 @@ namespace HollywoodQuizServer.Sockets.QuestionSocket
         public async Task PlayerSendAnswer(int playerId, string answer)
         {
             int cursor = _questionCursor;
-            int time = _maxQuestionDisplayTime;
+            int time = _questionTimeLeft;
             var player = Game.GamePlayers.Where(t => t.Id == playerId).FirstOrDefault();
             var correctAnswer = _correctAnswer;
             await player?.PlayerLogic.PlayerSendAnswer(answer, correctAnswer, time, cursor, _gameConfig.MaxQuestionDisplayTime);
@@ -199,7 +199,7 @@ namespace HollywoodQuizServer.Sockets.QuestionSocket
                 await NotifyPlayersPosition();
 
                 _marshalId = await _marshal.GetQuestionIdentifierAsync();
-                _maxQuestionDisplayTime = _gameConfig.MaxQuestionDisplayTime;
+                _questionTimeLeft = _gameConfig.MaxQuestionDisplayTime;
 
                 await CountQuestionTime();
 
@@ -214,9 +214,9 @@ namespace HollywoodQuizServer.Sockets.QuestionSocket
 
                 // Sends the timer once per second. With MaxQuestionDisplayTime 10, clients see 9
                 // down to 0 after the initial 10.
-                for (int i = _maxQuestionDisplayTime; i > 0; i--)
+                for (int i = _questionTimeLeft; i > 0; i--)
                 {
-                    _maxQuestionDisplayTime--;
+                    _questionTimeLeft--;
                     await CountQuestionTime();
                     await Task.Delay(TimeSpanService.OneSecond);
                 }
@@ -467,7 +467,7 @@ namespace HollywoodQuizServer.Sockets.QuestionSocket
 
         private async Task CountQuestionTime()
         {
-            await _socket.Clients.Group(Game.Id.ToString()).SendAsync("QuestionTimer", _maxQuestionDisplayTime);
+            await _socket.Clients.Group(Game.Id.ToString()).SendAsync("QuestionTimer", _questionTimeLeft);
         }
 
         private async Task SendQuestion()
