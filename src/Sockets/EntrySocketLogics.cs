@@ -21,7 +21,6 @@ namespace HollywoodQuizServer.Sockets
 
         private IHubContext<EntrySocket.EntrySocket> _entrySocket;
         private IHubContext<QuestionSocket.QuestionSocket> _questionSocket;
-        private HollywoodQuizContext _context;
 
         private EntrySocketLogics() { }
 
@@ -33,8 +32,7 @@ namespace HollywoodQuizServer.Sockets
                 Instant = new EntrySocketLogics
                 {
                     _entrySocket = provider.GetService<IHubContext<EntrySocket.EntrySocket>>(),
-                    _questionSocket = provider.GetService<IHubContext<QuestionSocket.QuestionSocket>>(),
-                    _context = provider.GetService<HollywoodQuizContext>()
+                    _questionSocket = provider.GetService<IHubContext<QuestionSocket.QuestionSocket>>()
                 };
                 await Instant.LoopAsync();
             }
